@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+
+class CommandLineHelp 
+{
+    static CommandLineHelp()
+    {
+        m_maxFlagWidth = 24;
+        m_minRequiredDisplayWidth = 12;
+        m_displayColumnWidth = Console.BufferWidth - m_maxFlagWidth;
+        m_formatString = "{0,-" + m_maxFlagWidth + "}{1,0}";
+        m_helpEntries = GetHelpContentDictionary();
+        m_flagArgumentsMap = GetFlagArgumentsMapping();
+    }
+
+    public static void ShowHelp(string flagArgument)
+    {
+        string flag;
+
+        if (!String.IsNullOrEmpty(flagArgument))
+        {
+            string currentFlagArgument = null;
+            if (m_flagArgumentsMap.TryGetValue(flagArgument, out currentFlagArgument))
+            {
+                flag = currentFlagArgument;
+            }
+            else
+            {
+                flag = flagArgument;
+            }
+
+            if (m_helpEntries.ContainsKey(flag))
+            {
+                ShowDescription(flag);
+                ShowArguments(flag);
+                Console.WriteLine(Environment.NewLine + Environment.NewLine);
+            }
+        }
+    }
+
+    static void ShowDescription(string flag)
+    {
+        string description = m_helpEntries[flag].Item2;
+        
+        if (m_displayColumnWidth > m_minRequiredDisplayWidth)
+        {          
+            List<String> tokens = new List<String>();
+            if (description.Length > m_displayColumnWidth)
+            {
+                tokens = SplitString(description, m_displayColumnWidth);
+            }
+            else
+            {
+                tokens.Add(description);
+            }
+
+            Console.Write(m_formatString, " /" + flag, tokens[0]);
+
+            for (int i = 1; i < tokens.Count; i++)
+            {
+                Console.Write(m_formatString, String.Empty, tokens[i]);
+            }
+        }
+        else
+        {
+            Console.Write(" /" + flag + " " + description);
+        }
+    }
+
+    static void ShowArguments(string flag)
+    {
+        string arguments = m_helpEntries[flag].Item1;        
+        if (!String.IsNullOrEmpty(arguments))
+        {
+            Console.Write(Environment.NewLine);
+            if (m_displayColumnWidth > m_minRequiredDisplayWidth)
+            {
+                List<String> tokens = new List<String>();
+                if (arguments.Length > m_displayColumnWidth)
+                {
+                    tokens = SplitString(arguments, m_displayColumnWidth);
+                }
+                else
+                {
+                    tokens.Add(arguments);
+                }
+
+                Console.WriteLine(m_formatString, String.Empty, Localizer.GetString("Help.Arugments"));
+
+                for (int i = 0; i < tokens.Count; i++)
+                {
+                    Console.Write(m_formatString, String.Empty, tokens[i]);
+                }
+            }
+            else
+            {
+                Console.WriteLine(Localizer.GetString("Help.Arugments"));
+                Console.Write(arguments);
+            }
+        }
+    }
+
+    static List<String> SplitString(string content, int width)
+    {
+        List<String> tokens = new List<String>();
+        for (int i = 0; i < content.Length; i += width)
+        {
+            tokens.Add(content.Substring(i, Math.Min(width, content.Length - i)));
+        }
+            
+        return tokens;
+    }
+
+    // Returns a dictionary mapping flags to their argument and description strings.
+    static Dictionary<string, Tuple<string, string>> GetHelpContentDictionary()
+    {
+        Dictionary<string, Tuple<string, string>> commands = new Dictionary<string, Tuple<string, string>>();
+
+        commands.Add(
+            CommandLineOptions.s_silentFlag,
+            new Tuple<string, string>(string.Empty,
+                                      Localizer.GetString("Help.Silent")));
+
+        commands.Add(
+            CommandLineOptions.s_localeFlag,
+            new Tuple<string, string>(Localizer.GetString("Help.LocaleArgs"),
+                                      Localizer.GetString("Help.Locale")));
+
+        commands.Add(
+            CommandLineOptions.s_activateFlag,
+            new Tuple<string, string>(
+                Localizer.GetFormattedString(
+                    "Help.ActivateArgs", 
+                    CommandLineOptions.s_typeFlag,
+                    CommandLineOptions.s_packageFlag,
+                    CommandLineOptions.s_familyFlag,
+                    CommandLineOptions.s_nameFlag,
+                    CommandLineOptions.s_versionFlag,
+                    CommandLineOptions.s_serialNumberFlag),
+                Localizer.GetString("Help.Activate")));
+
+        commands.Add(
+            CommandLineOptions.s_activateAllFlag,
+            new Tuple<string, string>(
+                Localizer.GetFormattedString(
+                    "Help.ActivateAllArgs",
+                    CommandLineOptions.s_serialNumberFlag),
+                    Localizer.GetString("Help.ActivateAll")));
+
+        commands.Add(
+            CommandLineOptions.s_addServersFlag,
+            new Tuple<string, string>(Localizer.GetString("Help.AddServersArgs"),
+                                      Localizer.GetString("Help.AddServers")));
+
+        commands.Add(
+            CommandLineOptions.s_removeServersFlag,
+            new Tuple<string, string>(Localizer.GetString("Help.RemoveServersArgs"),
+                                      Localizer.GetString("Help.RemoveServers")));
+
+        commands.Add(
+            CommandLineOptions.s_clearAllServersFlag,
+            new Tuple<string, string>(string.Empty,
+                                      Localizer.GetString("Help.ClearAllServers")));
+
+        commands.Add(
+            CommandLineOptions.s_enableLoggingFlag,
+            new Tuple<string, string>(
+                Localizer.GetString("Help.EnableLoggingArgs"),
+                Localizer.GetString("Help.EnableLogging")));
+
+        commands.Add(
+            CommandLineOptions.s_disableLoggingFlag,
+            new Tuple<string, string>(string.Empty,
+                                      Localizer.GetString("Help.DisableLogging")));
+
+        commands.Add(
+            CommandLineOptions.s_exportComputerIdFlag,
+            new Tuple<string, string>(string.Empty,
+                Localizer.GetString("Help.ExportComputerId")));
+
+        commands.Add(
+            CommandLineOptions.s_addBlockedPackageFlag,
+            new Tuple<string, string>(Localizer.GetString("Help.AddBlockedPackageArgs"),
+                                      Localizer.GetString("Help.AddBlockedPackage")));
+
+        commands.Add(
+            CommandLineOptions.s_removeBlockedPackageFlag,
+            new Tuple<string, string>(Localizer.GetString("Help.RemoveBlockedPackageArgs"),
+                                      Localizer.GetString("Help.RemoveBlockedPackage")));
+
+        commands.Add(
+            CommandLineOptions.s_helpFlag,
+            new Tuple<string, string>(string.Empty,
+                                      Localizer.GetString("Help.HelpContent")));
+         
+        return commands;
+    }
+
+    // Returns a dictionary mapping arguments to the flags they belong to.
+    static Dictionary<string, string> GetFlagArgumentsMapping()
+    {
+        Dictionary<string, string> commands = new Dictionary<string, string>();
+
+        commands.Add(CommandLineOptions.s_typeFlag, CommandLineOptions.s_activateFlag);
+        commands.Add(CommandLineOptions.s_nameFlag, CommandLineOptions.s_activateFlag);
+        commands.Add(CommandLineOptions.s_versionFlag, CommandLineOptions.s_activateFlag);
+        commands.Add(CommandLineOptions.s_serialNumberFlag, CommandLineOptions.s_activateFlag);
+
+        return commands;
+    }
+
+    private static int m_maxFlagWidth;
+    private static int m_minRequiredDisplayWidth;
+    private static int m_displayColumnWidth;
+    private static string m_formatString;
+    private static Dictionary<string, Tuple<string, string>> m_helpEntries;
+    private static Dictionary<string, string> m_flagArgumentsMap;
+}
