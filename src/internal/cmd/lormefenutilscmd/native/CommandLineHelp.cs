@@ -13,6 +13,19 @@ class CommandLineHelp
         m_flagArgumentsMap = GetFlagArgumentsMapping();
     }
 
+    public static void ShowHelp()
+    {
+        foreach (string flag in m_helpEntries.Keys)
+        {
+            ShowHelp(flag);
+        }
+    }
+
+    public static bool HasHelpText(string flag)
+    {
+        return m_helpEntries.ContainsKey(flag);
+    }
+
     public static void ShowHelp(string flagArgument)
     {
         string flag;
@@ -117,79 +130,79 @@ class CommandLineHelp
         Dictionary<string, Tuple<string, string>> commands = new Dictionary<string, Tuple<string, string>>();
 
         commands.Add(
-            CommandLineOptions.s_silentFlag,
+            CommandLineOptions.SilentFlag,
             new Tuple<string, string>(string.Empty,
                                       Localizer.GetString("Help.Silent")));
 
         commands.Add(
-            CommandLineOptions.s_localeFlag,
+            CommandLineOptions.LocaleFlag,
             new Tuple<string, string>(Localizer.GetString("Help.LocaleArgs"),
                                       Localizer.GetString("Help.Locale")));
 
         commands.Add(
-            CommandLineOptions.s_activateFlag,
+            CommandLineOptions.ActivateFlag,
             new Tuple<string, string>(
                 Localizer.GetFormattedString(
                     "Help.ActivateArgs", 
-                    CommandLineOptions.s_typeFlag,
-                    CommandLineOptions.s_packageFlag,
-                    CommandLineOptions.s_familyFlag,
-                    CommandLineOptions.s_nameFlag,
-                    CommandLineOptions.s_versionFlag,
-                    CommandLineOptions.s_serialNumberFlag),
+                    CommandLineOptions.TypeFlag,
+                    CommandLineOptions.PackageFlag,
+                    CommandLineOptions.FamilyFlag,
+                    CommandLineOptions.NameFlag,
+                    CommandLineOptions.VersionFlag,
+                    CommandLineOptions.SerialNumberFlag),
                 Localizer.GetString("Help.Activate")));
 
         commands.Add(
-            CommandLineOptions.s_activateAllFlag,
+            CommandLineOptions.ActivateAllFlag,
             new Tuple<string, string>(
                 Localizer.GetFormattedString(
                     "Help.ActivateAllArgs",
-                    CommandLineOptions.s_serialNumberFlag),
+                    CommandLineOptions.SerialNumberFlag),
                     Localizer.GetString("Help.ActivateAll")));
 
         commands.Add(
-            CommandLineOptions.s_addServersFlag,
+            CommandLineOptions.AddServersFlag,
             new Tuple<string, string>(Localizer.GetString("Help.AddServersArgs"),
                                       Localizer.GetString("Help.AddServers")));
 
         commands.Add(
-            CommandLineOptions.s_removeServersFlag,
+            CommandLineOptions.RemoveServersFlag,
             new Tuple<string, string>(Localizer.GetString("Help.RemoveServersArgs"),
                                       Localizer.GetString("Help.RemoveServers")));
 
         commands.Add(
-            CommandLineOptions.s_clearAllServersFlag,
+            CommandLineOptions.ClearAllServersFlag,
             new Tuple<string, string>(string.Empty,
                                       Localizer.GetString("Help.ClearAllServers")));
 
         commands.Add(
-            CommandLineOptions.s_enableLoggingFlag,
+            CommandLineOptions.EnableLoggingFlag,
             new Tuple<string, string>(
                 Localizer.GetString("Help.EnableLoggingArgs"),
                 Localizer.GetString("Help.EnableLogging")));
 
         commands.Add(
-            CommandLineOptions.s_disableLoggingFlag,
+            CommandLineOptions.DisableLoggingFlag,
             new Tuple<string, string>(string.Empty,
                                       Localizer.GetString("Help.DisableLogging")));
 
         commands.Add(
-            CommandLineOptions.s_exportComputerIdFlag,
+            CommandLineOptions.ExportComputerIdFlag,
             new Tuple<string, string>(string.Empty,
                 Localizer.GetString("Help.ExportComputerId")));
 
         commands.Add(
-            CommandLineOptions.s_addBlockedPackageFlag,
+            CommandLineOptions.AddBlockedPackageFlag,
             new Tuple<string, string>(Localizer.GetString("Help.AddBlockedPackageArgs"),
                                       Localizer.GetString("Help.AddBlockedPackage")));
 
         commands.Add(
-            CommandLineOptions.s_removeBlockedPackageFlag,
+            CommandLineOptions.RemoveBlockedPackageFlag,
             new Tuple<string, string>(Localizer.GetString("Help.RemoveBlockedPackageArgs"),
                                       Localizer.GetString("Help.RemoveBlockedPackage")));
 
         commands.Add(
-            CommandLineOptions.s_helpFlag,
+            CommandLineOptions.HelpFlag,
             new Tuple<string, string>(string.Empty,
                                       Localizer.GetString("Help.HelpContent")));
          
@@ -201,10 +214,10 @@ class CommandLineHelp
     {
         Dictionary<string, string> commands = new Dictionary<string, string>();
 
-        commands.Add(CommandLineOptions.s_typeFlag, CommandLineOptions.s_activateFlag);
-        commands.Add(CommandLineOptions.s_nameFlag, CommandLineOptions.s_activateFlag);
-        commands.Add(CommandLineOptions.s_versionFlag, CommandLineOptions.s_activateFlag);
-        commands.Add(CommandLineOptions.s_serialNumberFlag, CommandLineOptions.s_activateFlag);
+        commands.Add(CommandLineOptions.TypeFlag, CommandLineOptions.ActivateFlag);
+        commands.Add(CommandLineOptions.NameFlag, CommandLineOptions.ActivateFlag);
+        commands.Add(CommandLineOptions.VersionFlag, CommandLineOptions.ActivateFlag);
+        commands.Add(CommandLineOptions.SerialNumberFlag, CommandLineOptions.ActivateFlag);
 
         return commands;
     }

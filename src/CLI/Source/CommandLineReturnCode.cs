@@ -1,0 +1,10 @@
+namespace NationalInstruments.LicenseManagement.CommandLine
+{
+    internal enum CommandLineReturnCode
+    {
+        Success,
+        ParseError,
+        ApplyActivationCodesError,
+        DeactivateLicensesError
+    }
+}
