@@ -829,8 +829,9 @@ namespace NationalInstruments.LicenseManagement.CommandLine
 
             LicensingEngine.Initialize(CultureInfo.CurrentUICulture, false);
 
-            foreach (var arg in args)
+            foreach (var inputArg in args)
             {
+                var arg = inputArg;
                 ++lastArgIndex;
 
                 if (arg.StartsWith("/", StringComparison.Ordinal) || arg.StartsWith("-", StringComparison.Ordinal))
@@ -1165,6 +1166,8 @@ namespace NationalInstruments.LicenseManagement.CommandLine
                     {
                         continue;
                     }
+
+                    arg = newArg;
                 }
                 else
                 {
