@@ -130,7 +130,7 @@ namespace NationalInstruments.LicenseManagement.Activation
             var results = new List<PackageActivationResult>();
             foreach (var request in activationRequest.PackageActivationRequests)
             {
-                Logger.Write("Activation refused for {0}: {1} {2}", activationRequest.UserInfo?.UserName, request.PackageName, request.PackageVersion);
+                Logger.Write("Activation refused for {0}: {1} {2}", activationRequest.UserInfo.UserName, request.PackageName, request.PackageVersion);
                 results.Add(new PackageActivationResult(request, PackageActivationResultStatus.Refused));
             }
 

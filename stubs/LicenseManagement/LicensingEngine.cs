@@ -121,7 +121,10 @@ namespace NationalInstruments.LicenseManagement.Engine
         public static bool TryRemoveFromServerList(string serverName)
         {
             var removed = s_servers.RemoveAll(server => string.Equals(server, serverName, StringComparison.OrdinalIgnoreCase)) > 0;
-            WriteLines(ServersFile, s_servers);
+            if (removed)
+            {
+                WriteLines(ServersFile, s_servers);
+            }
             return removed;
         }
 
@@ -133,9 +136,10 @@ namespace NationalInstruments.LicenseManagement.Engine
 
         public static void AddBlockedPackage(string serverName, string packageName)
         {
-            if (!s_blockedPackages.Contains(serverName + " " + packageName))
+            var entry = serverName + " " + packageName;
+            if (!s_blockedPackages.Contains(entry))
             {
-                s_blockedPackages.Add(serverName + " " + packageName);
+                s_blockedPackages.Add(entry);
                 WriteLines(BlockedPackagesFile, s_blockedPackages);
             }
         }
