@@ -183,6 +183,15 @@ namespace NationalInstruments.LicenseManagement.CommandLine.Tests
             (code, output, _) = Run("/removeblockedpackage", "srv", "pkg");
             Assert.Equal((int)CommandLineReturnCode.ParseError, code);
             Assert.StartsWith("Could not unblock the package.", output);
+
+            (code, output, _) = Run("/addblockedpackage", "srv", "p1", ",p2");
+            Assert.Equal(0, code);
+            Assert.Equal("Blocked package p1 on server srv." + Environment.NewLine + "Blocked package p2 on server srv." + Environment.NewLine, output);
+            Assert.Equal(new[] { "srv p1", "srv p2" }, DataLines("blockedpackages.txt"));
+
+            (code, output, _) = Run("/removeblockedpackage", "srv", "p1", ",p2");
+            Assert.Equal(0, code);
+            Assert.Empty(DataLines("blockedpackages.txt"));
         }
 
         [Fact]

@@ -1454,7 +1454,6 @@ namespace NationalInstruments.LicenseManagement.CommandLine
                                     {
                                         commaState = parserState;
                                         parserState = ParserState.None;
-                                        _serverName = string.Empty;
                                         _packageName = string.Empty;
                                     }
                                 }
