@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 class CommandLineHelp 
 {
@@ -7,7 +8,15 @@ class CommandLineHelp
     {
         m_maxFlagWidth = 24;
         m_minRequiredDisplayWidth = 12;
-        m_displayColumnWidth = Console.BufferWidth - m_maxFlagWidth;
+        try
+        {
+            m_displayColumnWidth = Console.BufferWidth - m_maxFlagWidth;
+        }
+        catch (IOException)
+        {
+            // No console to measure, as when every standard handle is redirected: each entry is written unwrapped.
+            m_displayColumnWidth = 0;
+        }
         m_formatString = "{0,-" + m_maxFlagWidth + "}{1,0}";
         m_helpEntries = GetHelpContentDictionary();
         m_flagArgumentsMap = GetFlagArgumentsMapping();
