@@ -6,14 +6,14 @@ class Localizer
         localizedResourcesInternal = null;
     }
 
-    private static IxridexResourceManager LocalizedResources
+    private static AssertingResourceManager LocalizedResources
     {
         get
         {
             if (localizedResourcesInternal == null)
             {
                 localizedResourcesInternal =
-                    new IxridexResourceManager("CommandLine.LocalizedResources.LocalizedResources",
+                    new AssertingResourceManager("CommandLine.LocalizedResources.LocalizedResources",
                                             System.Reflection.Assembly.GetExecutingAssembly());
             }
             return localizedResourcesInternal;
@@ -56,5 +56,5 @@ class Localizer
     }
 
     private static System.Globalization.CultureInfo localeInternal;
-    private static IxridexResourceManager localizedResourcesInternal;
+    private static AssertingResourceManager localizedResourcesInternal;
 }

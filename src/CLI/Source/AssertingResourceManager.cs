@@ -1,8 +1,8 @@
 using NationalInstruments.LicenseManagement.Engine;
 
-public class IxridexResourceManager : System.Resources.ResourceManager
+public class AssertingResourceManager : System.Resources.ResourceManager
 {
-    public IxridexResourceManager(string baseName, System.Reflection.Assembly assembly)
+    public AssertingResourceManager(string baseName, System.Reflection.Assembly assembly)
         : base(baseName, assembly)
     { }
 
