@@ -3,7 +3,7 @@ using NationalInstruments.LicenseManagement.EngineInterface;
 namespace NationalInstruments.LicenseManagement.CommandLine
 {
     /// <summary>
-    /// This class provides a set of recognized and supported preferences for the ElroNia
+    /// This class provides a set of recognized and supported preferences for the command line
     /// to support toggling behavior when need to handle unforeseen customer scenarios.
     /// For more information, see <see cref="NationalInstruments.LicenseManagement.EngineInterface.FeatureToggle"/>
     /// </summary>
