@@ -575,8 +575,7 @@ namespace NationalInstruments.LicenseManagement.CommandLine
                 packageActivationResult = packageActivationHandler.Activate(activationRequest);
             }
 
-            if (packageActivationResult != null)
-                if (packageActivationResult.Status != ActivationResultStatus.Succeeded)
+            if (packageActivationResult != null && packageActivationResult.Status != ActivationResultStatus.Succeeded)
             {
                 packageActivationRequestsWithoutSerialNumbers.AddRange(CreatePackageActivationRequestForFailedProducts(packageActivationResult));
             }
@@ -750,7 +749,7 @@ namespace NationalInstruments.LicenseManagement.CommandLine
             else
             {
                 var version = new Version(_deactivationVersion);
-                if (version != new Version(0, 0, 0))
+                if (version != _invalidVersion)
                 {
                     var info = new DeactivationInfo(_deactivationName, version);
                     _deactivationInfos.Add(info);
@@ -1282,14 +1281,13 @@ namespace NationalInstruments.LicenseManagement.CommandLine
                             var mainState = parserState;
                             var serverNames = new List<string>();
 
-                            var nextArg = arg;
-                            if (nextArg.Contains(","))
+                            if (arg.Contains(","))
                             {
-                                serverNames.AddRange(nextArg.Split(','));
+                                serverNames.AddRange(arg.Split(','));
                             }
                             else
                             {
-                                serverNames.Add(nextArg);
+                                serverNames.Add(arg);
                                 parserState = ParserState.None;
                             }
 
