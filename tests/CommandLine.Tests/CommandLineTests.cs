@@ -243,6 +243,7 @@ namespace NationalInstruments.LicenseManagement.CommandLine.Tests
         [InlineData(0, "The family name Fam must end in _YYMMDD", "/activate", "/type", "family", "/name", "Fam")]
         [InlineData(1, "It takes no /serialnumber.", "/internalsilentactivate", "/type", "package", "/name", "P", "/version", "1.0.0", "/serialnumber", "S")]
         [InlineData(0, "A comma may only continue", "/exportcomputerid", ",x")]
+        [InlineData(1, "Invalid parameter: p2", "/addblockedpackage", "srv", "p1", "p2")]
         [InlineData(1, "/diskonly takes true, false, 1 or 0.", "/diskonly", "maybe")]
         [InlineData(1, "/bypassguestrestriction takes true, false, 1 or 0.", "/bypassguestrestriction", "yes")]
         [InlineData(0, "\"x\" is not a number of days.", "/enablelogging", "x")]
